@@ -1,0 +1,7 @@
+namespace CSharpPlugin
+{
+    public interface IPluginFactory
+    {
+        object InvokePluginFactory(DXP.IClient client);
+    }
+}
