@@ -70,7 +70,7 @@ namespace Melnotro.Adoption.DxpIntegration
 
         private void ScheduleWhenIdle(Func<System.Threading.Tasks.Task> actionAsync)
         {
-            this.Dispatcher.InvokeAsync(async () =>
+            this.Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(async () =>
             {
                 try
                 {
@@ -79,7 +79,7 @@ namespace Melnotro.Adoption.DxpIntegration
                 catch
                 {
                 }
-            }, DispatcherPriority.ApplicationIdle);
+            }));
         }
 
         private void ScheduleWhenIdle(Func<System.Threading.Tasks.Task> actionAsync, TimeSpan delay)
