@@ -91,7 +91,7 @@ namespace Melnotro.Adoption.Update
 
                 bool isValid = true;
                     isValid = true;
-                    var hashAlgo = SHA1.Create();
+                    using (var hashAlgo = SHA1.Create())
                     foreach (var file in manifest.Files)
                     {
                         var filePath = Path.Combine(packagePath, file.Path);
@@ -166,8 +166,8 @@ namespace Melnotro.Adoption.Update
                         await this.adoptionUpdateService.DownloadPackage(adoptionPackageResponse.DownloadUrl, tempFileName, cancellationToken);
 
                         using (var fs = File.OpenRead(tempFileName))
+                        using (var hashAlgo = SHA256.Create())
                         {
-                            var hashAlgo = SHA256.Create();
                             if (hashAlgo.ComputeHash(fs).ToHexString() != adoptionPackageResponse.Hash)
                                 throw new Exception("Adoption package is corrupted or invalid");
                         }
@@ -255,7 +255,8 @@ namespace Melnotro.Adoption.Update
         {
             lock (lockedPackages)
             {
-                lockedPackages[packagePath] = new Mutex(/*initiallyOwned =*/true, GetPackageMutexName(packagePath));
+                if (!lockedPackages.ContainsKey(packagePath))
+                    lockedPackages[packagePath] = new Mutex(/*initiallyOwned =*/true, GetPackageMutexName(packagePath));
             }
         }
 
@@ -263,13 +264,21 @@ namespace Melnotro.Adoption.Update
         {
             lock (lockedPackages)
             {
-                lockedPackages.Remove(packagePath);
+                if (lockedPackages.TryGetValue(packagePath, out var mutex))
+                {
+                    lockedPackages.Remove(packagePath);
+                    using (mutex)
+                        mutex.ReleaseMutex();
+                }
             }
         }
 
         private static bool IsPackageLocked(string packagePath)
         {
-            return Mutex.TryOpenExisting(GetPackageMutexName(packagePath), out _);
+            if (!Mutex.TryOpenExisting(GetPackageMutexName(packagePath), out var mutex))
+                return false;
+            mutex.Dispose();
+            return true;
         }
 
         private static string GetPackageMutexName(string packagePath) => "AdoptionPackage:" + packagePath.Replace('\\', ':');
