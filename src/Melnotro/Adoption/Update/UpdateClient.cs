@@ -29,8 +29,8 @@ namespace Melnotro.Adoption.Update
 
         public async Task DownloadPackage(string url, string filePath, CancellationToken cancellationToken)
         {
-            var httpClient = this.CreateHttpClient();
-            var packageStream = await httpClient.GetStreamAsync(url);
+            using (var httpClient = this.CreateHttpClient())
+            using (var packageStream = await httpClient.GetStreamAsync(url))
             using (var fs = File.Create(filePath))
                 await packageStream.CopyToAsync(fs, 81920, cancellationToken);
         }
@@ -42,22 +42,27 @@ namespace Melnotro.Adoption.Update
 
         private async Task<string> PostRequestCore<TRequest>(string relUrl, TRequest request, CancellationToken cancellationToken)
         {
-            var httpClient = this.CreateHttpClient();
-            
-            var postString = JsonConvert.SerializeObject(request);
-            var postContent = new StringContent(postString, Encoding.UTF8, "application/json");
-            var signature = SecurityHelper.SignData(await postContent.ReadAsByteArrayAsync());
-            postContent.Headers.Add("Signature", signature.ToHexString());
+            using (var httpClient = this.CreateHttpClient())
+            {
+                var postString = JsonConvert.SerializeObject(request);
+                using (var postContent = new StringContent(postString, Encoding.UTF8, "application/json"))
+                {
+                    var signature = SecurityHelper.SignData(await postContent.ReadAsByteArrayAsync());
+                    postContent.Headers.Add("Signature", signature.ToHexString());
 
-            var httpResponse = await httpClient.PostAsync(this.GetFullUrl(relUrl), postContent, cancellationToken);
-            string responseString = null;
-            if (httpResponse.Content != null)
-                responseString = await httpResponse.Content.ReadAsStringAsync();
+                    using (var httpResponse = await httpClient.PostAsync(this.GetFullUrl(relUrl), postContent, cancellationToken))
+                    {
+                        string responseString = null;
+                        if (httpResponse.Content != null)
+                            responseString = await httpResponse.Content.ReadAsStringAsync();
 
-            if (!httpResponse.IsSuccessStatusCode)
-                throw new Exception(!string.IsNullOrEmpty(responseString) ? responseString : "Unknown server error");
+                        if (!httpResponse.IsSuccessStatusCode)
+                            throw new Exception(!string.IsNullOrEmpty(responseString) ? responseString : "Unknown server error");
 
-            return responseString;
+                        return responseString;
+                    }
+                }
+            }
         }
 
         private string GetFullUrl(string relUrl)
