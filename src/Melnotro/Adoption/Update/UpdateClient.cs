@@ -42,25 +42,23 @@ namespace Melnotro.Adoption.Update
 
         private async Task<string> PostRequestCore<TRequest>(string relUrl, TRequest request, CancellationToken cancellationToken)
         {
+            var postString = JsonConvert.SerializeObject(request);
             using (var httpClient = this.CreateHttpClient())
+            using (var postContent = new StringContent(postString, Encoding.UTF8, "application/json"))
             {
-                var postString = JsonConvert.SerializeObject(request);
-                using (var postContent = new StringContent(postString, Encoding.UTF8, "application/json"))
+                var signature = SecurityHelper.SignData(await postContent.ReadAsByteArrayAsync());
+                postContent.Headers.Add("Signature", signature.ToHexString());
+
+                using (var httpResponse = await httpClient.PostAsync(this.GetFullUrl(relUrl), postContent, cancellationToken))
                 {
-                    var signature = SecurityHelper.SignData(await postContent.ReadAsByteArrayAsync());
-                    postContent.Headers.Add("Signature", signature.ToHexString());
+                    string responseString = null;
+                    if (httpResponse.Content != null)
+                        responseString = await httpResponse.Content.ReadAsStringAsync();
 
-                    using (var httpResponse = await httpClient.PostAsync(this.GetFullUrl(relUrl), postContent, cancellationToken))
-                    {
-                        string responseString = null;
-                        if (httpResponse.Content != null)
-                            responseString = await httpResponse.Content.ReadAsStringAsync();
+                    if (!httpResponse.IsSuccessStatusCode)
+                        throw new Exception(!string.IsNullOrEmpty(responseString) ? responseString : "Unknown server error");
 
-                        if (!httpResponse.IsSuccessStatusCode)
-                            throw new Exception(!string.IsNullOrEmpty(responseString) ? responseString : "Unknown server error");
-
-                        return responseString;
-                    }
+                    return responseString;
                 }
             }
         }
