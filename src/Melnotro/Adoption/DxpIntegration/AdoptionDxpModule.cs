@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using Melnotro.Adoption.DxpIntegration;
 using DXP;
 
 namespace Melnotro.Adoption.DxpIntegration
@@ -91,7 +90,7 @@ namespace Melnotro.Adoption.DxpIntegration
 
                 timer.Dispose();
             });
-            timer.Change(delay, TimeSpan.FromMilliseconds(-1));
+            timer.Change(delay, Timeout.InfiniteTimeSpan);
         }
 
         private async System.Threading.Tasks.Task UpdateConnection()
@@ -105,8 +104,8 @@ namespace Melnotro.Adoption.DxpIntegration
 
         private string EnsureInstanceId()
         {
-            var writer = this.client.GetOptionsManager().GetOptionsReader(ServerModuleName);
-            var result = writer.ReadString("General", "InstanceId", string.Empty);
+            var reader = this.client.GetOptionsManager().GetOptionsReader(ServerModuleName);
+            var result = reader.ReadString("General", "InstanceId", string.Empty);
             if (string.IsNullOrEmpty(result))
             {
                 result = Guid.NewGuid().ToString();
