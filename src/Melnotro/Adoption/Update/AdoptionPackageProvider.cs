@@ -61,11 +61,11 @@ namespace Melnotro.Adoption.Update
                     outdatedFolders.Add(folder);
             }
 
-            foreach (var otudatedFolder in outdatedFolders)
+            foreach (var outdatedFolder in outdatedFolders)
             {
                 try
                 {
-                    Directory.Delete(otudatedFolder, true);
+                    Directory.Delete(outdatedFolder, true);
                 }
                 catch
                 {
@@ -90,26 +90,25 @@ namespace Melnotro.Adoption.Update
                     return null;
 
                 bool isValid = true;
-                    isValid = true;
-                    using (var hashAlgo = SHA1.Create())
-                    foreach (var file in manifest.Files)
+                using (var hashAlgo = SHA1.Create())
+                foreach (var file in manifest.Files)
+                {
+                    var filePath = Path.Combine(packagePath, file.Path);
+                    if (!File.Exists(filePath))
                     {
-                        var filePath = Path.Combine(packagePath, file.Path);
-                        if (!File.Exists(filePath))
+                        isValid = false;
+                        break;
+                    }
+
+                    using (var fs = File.OpenRead(filePath))
+                    {
+                        if (hashAlgo.ComputeHash(fs).ToHexString() != file.Hash)
                         {
                             isValid = false;
                             break;
                         }
-                        
-                        using (var fs = File.OpenRead(filePath))
-                        {
-                            if (hashAlgo.ComputeHash(fs).ToHexString() != file.Hash)
-                            {
-                                isValid = false;
-                                break;
-                            }
-                        }
                     }
+                }
 
                 if (!isValid)
                     return null;
@@ -214,7 +213,7 @@ namespace Melnotro.Adoption.Update
                     }
                 }
             }
-            finally 
+            finally
             {
                 if (result == null)
                     UnlockPackage(packagePath);
